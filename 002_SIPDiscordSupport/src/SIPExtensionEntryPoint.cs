@@ -1,0 +1,11 @@
+using StreamerIntegrationPlus;
+
+namespace SIPDiscordSupport;
+
+public static class SIPExtensionEntryPoint
+{
+    static void Extend()
+    {
+        StreamerIntegrationBasePlugin.RegisterPlatform<DiscordIntegration>();
+    }
+}
