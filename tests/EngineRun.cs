@@ -49,12 +49,12 @@ internal sealed class EngineRun : IDisposable
     public static EngineRun WithPoll(string whitelist)
     {
         EngineRun run = new();
-        Assert.Equal("CR()", run.Receive());
-        run.Send($"discord:tok;42;{whitelist};true");
+        Assert.Equal("CR()", run.Game.Receive());
+        run.Game.Send($"discord:tok;42;{whitelist};true");
         run.WaitFor("Bot has been launched successfully!");
         // The engine fetches the channel right after the launch message.
         Thread.Sleep(300);
-        run.Send("V+(Tom, 1767225600, Apple, Good, Pear, Bad)");
+        run.Game.Send("V+(Tom, 1767225600, Apple, Good, Pear, Bad)");
         run.WaitFor("2: 2\uFE0F\u20E3 Pear");
         return run;
     }
@@ -65,16 +65,7 @@ internal sealed class EngineRun : IDisposable
         RedirectStandardOutput = true
     });
 
-    public string Receive()
-    {
-        byte[] buffer = new byte[4096];
-        int count = Game.GetStream().Read(buffer, 0, buffer.Length);
-        return Encoding.UTF8.GetString(buffer, 0, count);
-    }
-
     public bool SendsNothing() => !Game.Client.Poll(500_000, SelectMode.SelectRead);
-
-    public void Send(string message) => Game.GetStream().Write(Encoding.UTF8.GetBytes(message));
 
     public void Type(string line) => Engine.StandardInput.WriteLine(line);
 

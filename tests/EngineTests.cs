@@ -13,7 +13,7 @@ public class EngineTests
     public void Start_SendsCrPrintsAppInformationAndKillsOtherEngines()
     {
         using EngineRun run = new();
-        Assert.Equal("CR()", run.Receive());
+        Assert.Equal("CR()", run.Game.Receive());
         run.WaitFor("Streamer Integration Plus (Discord Bot Engine) v1.1");
 
         using Process second = EngineRun.StartEngine();
@@ -32,11 +32,11 @@ public class EngineTests
     public void Settings_LaunchTheBot_AndABadNumberIsAProcessError()
     {
         using EngineRun run = new();
-        run.Receive();
-        run.Send("discord:tok;notanumber;everyone;true");
+        run.Game.Receive();
+        run.Game.Send("discord:tok;notanumber;everyone;true");
         run.WaitFor("Process error: System.FormatException");
 
-        run.Send("discord:tok;42;everyone;true");
+        run.Game.Send("discord:tok;42;everyone;true");
         run.WaitFor("Bot has been launched successfully!");
     }
 
@@ -60,7 +60,7 @@ public class EngineTests
         Assert.True(run.SendsNothing());
 
         run.Type("555 1");
-        Assert.Equal("CH(555, 1)", run.Receive());
+        Assert.Equal("CH(555, 1)", run.Game.Receive());
     }
 
     [Fact]
@@ -68,11 +68,11 @@ public class EngineTests
     {
         using EngineRun run = EngineRun.WithPoll("everyone");
         run.Type("111 1");
-        Assert.Equal("CH(111, 1)", run.Receive());
+        Assert.Equal("CH(111, 1)", run.Game.Receive());
         run.Type("111 2");
-        Assert.Equal("CH(111, 2)", run.Receive());
+        Assert.Equal("CH(111, 2)", run.Game.Receive());
 
-        run.Send("V-(1, 1767225700)");
+        run.Game.Send("V-(1, 1767225700)");
         string results = run.WaitFor("Tom has to deal with your choice now");
 
         Assert.Contains("Message 1 was deleted: Vote ended\n[Discord #42] Message 2 (embed):\nAbout Telvevik\n**🗳\uFE0F Vote Results**\n", results);
@@ -83,7 +83,7 @@ public class EngineTests
     public void GameGone_ClosedConnectionIsPrinted()
     {
         using EngineRun run = new();
-        run.Receive();
+        run.Game.Receive();
         run.Game.Close();
         run.WaitFor("Connection closed by remote host");
     }
@@ -105,8 +105,8 @@ public class EngineTests
     public void UnknownCommand_IsPrinted()
     {
         using EngineRun run = new();
-        run.Receive();
-        run.Send("XY(1)");
+        run.Game.Receive();
+        run.Game.Send("XY(1)");
         run.WaitFor("Unknown command: XY");
     }
 }

@@ -3,7 +3,6 @@ using StreamerIntegrationPlus;
 using System;
 using System.IO;
 using System.Net.Sockets;
-using System.Text;
 using System.Threading;
 using Xunit;
 
@@ -37,19 +36,10 @@ internal sealed class PluginRun : IDisposable
         {
             Engine = new TcpClient("127.0.0.1", 5000) { ReceiveTimeout = 15000 };
             // As the engine does, and the answer shows the plug-in has taken this client.
-            Send("CR()");
-            Handshake = Receive();
+            Engine.Send("CR()");
+            Handshake = Engine.Receive();
         }
     }
-
-    public string Receive()
-    {
-        byte[] buffer = new byte[4096];
-        int count = Engine.GetStream().Read(buffer, 0, buffer.Length);
-        return Encoding.UTF8.GetString(buffer, 0, count);
-    }
-
-    public void Send(string message) => Engine.GetStream().Write(Encoding.UTF8.GetBytes(message));
 
     /// <summary>
     /// Waits until the console holds the text, and returns all of it.

@@ -53,9 +53,9 @@ public class PluginTests
     {
         using PluginRun run = new();
         ChatVotingManager.StartVote(Options, false, TimeSpan.FromSeconds(30));
-        run.Receive();
+        run.Engine.Receive();
 
-        run.Send("CH(7, 2)");
+        run.Engine.Send("CH(7, 2)");
         run.WaitFor("Host: 7 voted for option 2 (Pear)");
     }
 
@@ -66,12 +66,12 @@ public class PluginTests
         long ends = DateTimeOffset.Now.AddSeconds(30).ToUnixTimeSeconds();
 
         ChatVotingManager.StartVote(Options, false, TimeSpan.FromSeconds(30));
-        Match vote = Regex.Match(run.Receive(), @"^V\+\(Tom, (\d+), Apple Tree, Good, Pear, Bad\)$");
+        Match vote = Regex.Match(run.Engine.Receive(), @"^V\+\(Tom, (\d+), Apple Tree, Good, Pear, Bad\)$");
         Assert.True(vote.Success);
         Assert.InRange(long.Parse(vote.Groups[1].Value), ends, ends + 1);
 
         ChatVotingManager.StartVote(Options, true, TimeSpan.FromSeconds(30));
-        Assert.Matches(@"^V\+\(Tom, \d+, \?, Good, \?, Bad\)$", run.Receive());
+        Assert.Matches(@"^V\+\(Tom, \d+, \?, Good, \?, Bad\)$", run.Engine.Receive());
     }
 
     [Fact]
@@ -79,22 +79,22 @@ public class PluginTests
     {
         using PluginRun run = new();
         ChatVotingManager.StartVote(Options, false, TimeSpan.FromSeconds(30));
-        run.Receive();
-        run.Send("CH(7, 2)");
+        run.Engine.Receive();
+        run.Engine.Send("CH(7, 2)");
         run.WaitFor("Host: 7 voted");
 
         long ended = DateTimeOffset.Now.ToUnixTimeSeconds();
         ChatVotingManager.EndVote();
-        Assert.Matches($@"^V-\(1, ({ended}|{ended + 1})\)$", run.Receive());
+        Assert.Matches($@"^V-\(1, ({ended}|{ended + 1})\)$", run.Engine.Receive());
     }
 
     [Fact]
     public void UnknownAndUnparsedLines_AreWarnings()
     {
         using PluginRun run = new();
-        run.Send("XY(1)");
+        run.Engine.Send("XY(1)");
         run.WaitFor("Warning: Unknown command: XY");
-        run.Send("hello");
+        run.Engine.Send("hello");
         run.WaitFor("Warning: Failed to parse message: hello");
     }
 
@@ -104,7 +104,7 @@ public class PluginTests
         using PluginRun run = new();
         StreamerIntegrationBasePlugin.Platforms[0].Disconnect();
 
-        Assert.Equal("", run.Receive());
+        Assert.Equal("", run.Engine.Receive());
         Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", 5000));
     }
 }

@@ -31,6 +31,7 @@ internal static class Program
         ChatVotingManager.StartVote(options, false, length);
         Thread.Sleep(length);
         ChatVotingManager.EndVote();
+        // The engine gets the results posted before the connection closes.
         Thread.Sleep(2000);
         foreach (PlatformIntegration platform in StreamerIntegrationBasePlugin.Platforms)
             platform.Disconnect();
