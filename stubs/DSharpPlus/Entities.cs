@@ -161,15 +161,13 @@ namespace DSharpPlus.Entities
         internal DiscordEmbedBuilder Builder { get; } = builder;
     }
 
-    public class DiscordMessage(ulong id, DiscordChannel channel, DiscordSelectComponent dropdown)
+    public class DiscordMessage(DiscordChannel channel, DiscordSelectComponent dropdown)
     {
         private static long lastId;
 
-        public ulong Id { get; } = id;
+        public ulong Id { get; } = (ulong)Interlocked.Increment(ref lastId);
         internal DiscordChannel Channel { get; } = channel;
         internal DiscordSelectComponent Dropdown { get; } = dropdown;
-
-        internal static ulong NewId() => (ulong)Interlocked.Increment(ref lastId);
     }
 
     public class DiscordInteraction(DiscordChannel channel, ulong userId)
@@ -227,7 +225,7 @@ namespace DSharpPlus.Entities
 
         internal DiscordMessage Post(string kind, string text, DiscordSelectComponent dropdown)
         {
-            DiscordMessage message = new(DiscordMessage.NewId(), this, dropdown);
+            DiscordMessage message = new(this, dropdown);
             if (dropdown != null)
                 lock (client.StandingPolls)
                     client.StandingPolls.Add(message);
