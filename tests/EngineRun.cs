@@ -5,7 +5,6 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 namespace Tests;
@@ -52,8 +51,6 @@ internal sealed class EngineRun : IDisposable
         Assert.Equal("CR()", run.Game.Receive());
         run.Game.Send($"discord:tok;42;{whitelist};true");
         run.WaitFor("Bot has been launched successfully!");
-        // The engine fetches the channel right after the launch message.
-        Thread.Sleep(300);
         run.Game.Send("V+(Tom, 1767225600, Apple, Good, Pear, Bad)");
         run.WaitFor("2: 2\uFE0F\u20E3 Pear");
         return run;

@@ -106,7 +106,8 @@ public class EngineTests
     {
         using EngineRun run = new();
         run.Game.Receive();
-        run.Game.Send("XY(1)");
+        run.Game.Send("XY(1)\nZW(2)");
         run.WaitFor("Unknown command: XY");
+        run.WaitFor("Unknown command: ZW");
     }
 }

@@ -55,8 +55,9 @@ public class PluginTests
         ChatVotingManager.StartVote(Options, false, TimeSpan.FromSeconds(30));
         run.Engine.Receive();
 
-        run.Engine.Send("CH(7, 2)");
+        run.Engine.Send("CH(7, 2)\nCH(8, 1)");
         run.WaitFor("Host: 7 voted for option 2 (Pear)");
+        run.WaitFor("Host: 8 voted for option 1 (Apple");
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Net.Sockets;
 using System.Text;
 
@@ -6,14 +7,15 @@ namespace Tests;
 internal static class TcpText
 {
     /// <summary>
-    /// One read, which both parts take as one message.
+    /// One line, which both parts take as one message; "" when the other end has closed.
     /// </summary>
     public static string Receive(this TcpClient client)
     {
-        byte[] buffer = new byte[4096];
-        int count = client.GetStream().Read(buffer, 0, buffer.Length);
-        return Encoding.UTF8.GetString(buffer, 0, count);
+        List<byte> line = [];
+        for (int b; (b = client.GetStream().ReadByte()) is not (-1 or '\n');)
+            line.Add((byte)b);
+        return Encoding.UTF8.GetString([.. line]);
     }
 
-    public static void Send(this TcpClient client, string message) => client.GetStream().Write(Encoding.UTF8.GetBytes(message));
+    public static void Send(this TcpClient client, string message) => client.GetStream().Write(Encoding.UTF8.GetBytes(message + "\n"));
 }

@@ -33,6 +33,7 @@ namespace SIPDiscordBotEngine
 
         private static Thread _tcpListenerThread;
         private static CancellationTokenSource _cts;
+        private static Task processing = Task.CompletedTask;
 
         public static string BotEngineName { get { return "SIPDiscordBotEngine"; } }
         public static string AppInformation { get { return $"Streamer Integration Plus (Discord Bot Engine) v1.1 | Made by Telvevik"; } }
@@ -134,6 +135,9 @@ namespace SIPDiscordBotEngine
         private static void ListenThread(CancellationToken ct)
         {
             byte[] buffer = new byte[4096];
+            char[] chars = new char[Encoding.UTF8.GetMaxCharCount(buffer.Length)];
+            Decoder decoder = Encoding.UTF8.GetDecoder();
+            string pending = "";
             stream = client?.GetStream();
 
             // Handshake: the game replies with a CRR command carrying the bot settings.
@@ -156,25 +160,33 @@ namespace SIPDiscordBotEngine
                             break;
                         }
 
-                        // Each read is decoded and parsed as one whole message.
-                        string message = Encoding.UTF8.GetString(buffer, 0, bytesRead);
-                        // Parsing and Discord calls run on the thread pool so slow network calls
-                        // never stall the read loop. The lambda is async void, so its own catch is
-                        // the only thing that sees its exceptions.
-                        ThreadPool.QueueUserWorkItem(async _ =>
+                        // Each message ends with a line break. A read can hold several messages or
+                        // part of one, so the text after the last line break waits for the next read.
+                        pending += new string(chars, 0, decoder.GetChars(buffer, 0, bytesRead, chars, 0));
+                        int end;
+                        while ((end = pending.IndexOf('\n')) >= 0)
                         {
-                            try
+                            string message = pending[..end];
+                            pending = pending[(end + 1)..];
+                            // Parsing and Discord calls run on the thread pool so slow network calls
+                            // never stall the read loop. Each message waits for the one before it, so
+                            // a vote's end never overtakes its start. Its own catch is the only thing
+                            // that sees its exceptions.
+                            processing = processing.ContinueWith(async _ =>
                             {
-                                if (SmallMessageParser.TryParse(message, out var command, out var args))
+                                try
                                 {
-                                    await ProcessMessage(command, args);
+                                    if (SmallMessageParser.TryParse(message, out var command, out var args))
+                                    {
+                                        await ProcessMessage(command, args);
+                                    }
                                 }
-                            }
-                            catch (Exception ex)
-                            {
-                                WriteLineBetter($"Process error: {ex}", ConsoleColor.Red);
-                            }
-                        });
+                                catch (Exception ex)
+                                {
+                                    WriteLineBetter($"Process error: {ex}", ConsoleColor.Red);
+                                }
+                            }).Unwrap();
+                        }
                     }
                 }
                 catch (IOException ex) when (IsConnectionClosedException(ex))
@@ -377,7 +389,7 @@ namespace SIPDiscordBotEngine
             // With no writable stream the message is silently dropped.
             if (stream != null && stream.CanWrite)
             {
-                byte[] data = Encoding.UTF8.GetBytes(message);
+                byte[] data = Encoding.UTF8.GetBytes(message + "\n");
                 await stream.WriteAsync(data, 0, data.Length);
             }
         }

@@ -116,18 +116,17 @@ internal class DiscordIntegration : PlatformIntegration
     {
         using (client)
         {
-            byte[] buffer = new byte[4096];
+            // Each message is one line: a read can hold several of them or part of one.
+            StreamReader reader = new(stream, Encoding.UTF8);
 
             while (running)
             {
                 try
                 {
-                    int byteCount = await stream.ReadAsync(buffer, 0, buffer.Length);
+                    string message = (await reader.ReadLineAsync())?.Trim();
 
-                    if (byteCount == 0)
+                    if (message == null)
                         break;
-
-                    string message = Encoding.UTF8.GetString(buffer, 0, byteCount).Trim();
 
                     if (SmallMessageParser.TryParse(message, out string command, out var args))
                     {
@@ -173,7 +172,7 @@ internal class DiscordIntegration : PlatformIntegration
     {
         if (stream != null && stream.CanWrite)
         {
-            byte[] data = Encoding.UTF8.GetBytes(message);
+            byte[] data = Encoding.UTF8.GetBytes(message + "\n");
             await stream.WriteAsync(data, 0, data.Length);
         }
     }
