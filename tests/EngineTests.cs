@@ -77,15 +77,23 @@ public class EngineTests
 
         Assert.Contains("Message 1 was deleted: Vote ended\n[Discord #42] Message 2 (embed):\nAbout Telvevik\n**🗳\uFE0F Vote Results**\n", results);
         Assert.Contains("Ended at:\n<t:1767225700:F>\n📊 Summary:\n<@111> voted for 2\uFE0F\u20E3 ``Pear (🔴 Bad)``\n🏆 Elected:\n2\uFE0F\u20E3 ``Pear (🔴 Bad)``\n", results);
+
+        // A vote that nobody picked in gets its results too.
+        run.Game.Send("V+(Tom, 1767225800, Apple, Good, Pear, Bad)");
+        run.WaitFor("Message 3 (message)");
+        run.Game.Send("V-(0, 1767225900)");
+        Assert.Contains("📊 Summary:\nNobody voted\n🏆 Elected:\n1\uFE0F\u20E3 ``Apple (🟢 Good)``\n", run.WaitFor("Tom has to deal with your choice now"));
     }
 
     [Fact]
-    public void GameGone_ClosedConnectionIsPrinted()
+    public void GameGone_ClosedConnectionIsPrintedAndTheEngineExits()
     {
         using EngineRun run = new();
         run.Game.Receive();
         run.Game.Close();
         run.WaitFor("Connection closed by remote host");
+        Assert.True(run.Engine.WaitForExit(15000));
+        Assert.Equal(0, run.Engine.ExitCode);
     }
 
     [Fact]

@@ -127,7 +127,7 @@ namespace SIPDiscordBotEngine
                 await channel.DeleteMessageAsync(pollMessage, "Vote ended").ConfigureAwait(false);
                 pollMessage = null;
             }
-            await discordClient.DisconnectAsync();
+            await (discordClient?.DisconnectAsync() ?? Task.CompletedTask);
             client?.Close();
             Environment.Exit(0);
         }
@@ -153,10 +153,12 @@ namespace SIPDiscordBotEngine
                     if (stream.DataAvailable || client.Client.Poll(1000, SelectMode.SelectRead))
                     {
                         int bytesRead = stream.Read(buffer, 0, buffer.Length);
-                        // A zero-byte read means the game closed its end.
+                        // A zero-byte read means the game closed its end, so the engine cleans
+                        // up and exits as it does when the connection is reset.
                         if (bytesRead == 0)
                         {
                             WriteLineBetter("Connection closed by remote host", ConsoleColor.Red);
+                            CleanupBeforeExitAsync();
                             break;
                         }
 
@@ -257,8 +259,9 @@ namespace SIPDiscordBotEngine
                             string winnerIndex = int.TryParse(winningIndex, out int index) ? $"{index + 1}" : winningIndex;
 
                             string summaryStr = "";
-                            foreach (KeyValuePair<ulong, string> usrPair in userChoicesCache)
-                                summaryStr += $"<@{usrPair.Key}> voted for {usrPair.Value}\n";
+                            lock (userChoicesCache)
+                                foreach (KeyValuePair<ulong, string> usrPair in userChoicesCache)
+                                    summaryStr += $"<@{usrPair.Key}> voted for {usrPair.Value}\n";
 
                             try
                             {
@@ -267,14 +270,17 @@ namespace SIPDiscordBotEngine
                                     .WithDescription(QuoteProvider.Get())
                                     .WithColor(DiscordColor.Green)
                                     .AddField("⏲\uFE0F Ended at", discordTimestamp)
-                                    .AddField("📊 Summary", summaryStr)
+                                    .AddField("📊 Summary", summaryStr == "" ? "Nobody voted" : summaryStr)
                                     .AddField("🏆 Elected", voteDropdownsCache[winnerIndex])
                                     .WithFooter($"{baldiName} has to deal with your choice now", "https://files.example/cardswing.gif")
                                     .WithTimestamp(DateTimeOffset.Now)
                                     .WithAuthor("About Telvevik", "https://author.example/about-me/", "https://files.example/author_full.png");
                                 await channel.SendMessageAsync(embed.Build());
                             }
-                            catch { }
+                            catch (Exception ex)
+                            {
+                                WriteLineBetter($"Process error: {ex}", ConsoleColor.Red);
+                            }
                         }
                         break;
                     default:
@@ -344,7 +350,8 @@ namespace SIPDiscordBotEngine
                         // user overwrites the earlier one in the summary.
                         await SendMessageAsync($"CH({e.User.Id}, {e.Values[0]})");
                         await e.Interaction.CreateResponseAsync(InteractionResponseType.DeferredMessageUpdate);
-                        userChoicesCache[e.User.Id] = voteDropdownsCache[e.Values[0]];
+                        lock (userChoicesCache)
+                            userChoicesCache[e.User.Id] = voteDropdownsCache[e.Values[0]];
                     }
                     else
                     {
@@ -365,7 +372,8 @@ namespace SIPDiscordBotEngine
         private static async Task CreateVotingMessage(SerializedVoteOption[] serializedVoteOptions, string baldiUsername, long timestamp)
         {
             // Choices from the previous poll must not appear in this poll's summary.
-            userChoicesCache.Clear();
+            lock (userChoicesCache)
+                userChoicesCache.Clear();
 
             List<DiscordSelectComponentOption> options = InternalHelper.CreateDiscordVoteOptions(serializedVoteOptions);
             baldiName = baldiUsername;

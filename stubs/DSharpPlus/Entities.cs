@@ -128,6 +128,9 @@ namespace DSharpPlus.Entities
 
         public DiscordEmbedBuilder AddField(string name, string value)
         {
+            // Discord refuses an embed field without text.
+            if (string.IsNullOrWhiteSpace(value))
+                throw new ArgumentException("An embed field's value can't be blank.", nameof(value));
             Fields.Add((name, value));
             return this;
         }
