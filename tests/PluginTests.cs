@@ -46,6 +46,13 @@ public class PluginTests
     {
         using PluginRun run = new();
         Assert.Equal("discord:tok;42;everyone;true", run.Handshake);
+
+        // An engine that comes back after its connection closed is answered too.
+        run.Engine.Close();
+        Thread.Sleep(500);
+        using TcpClient engine = new("127.0.0.1", 5000) { ReceiveTimeout = 15000 };
+        engine.Send("CR()");
+        Assert.Equal("discord:tok;42;everyone;true", engine.Receive());
     }
 
     [Fact]

@@ -46,7 +46,16 @@ internal class DiscordIntegration : PlatformIntegration
 
         while (running)
         {
-            TcpClient client = await listener.AcceptTcpClientAsync();
+            TcpClient client;
+            try
+            {
+                client = await listener.AcceptTcpClientAsync();
+            }
+            catch (System.Exception) when (!running)
+            {
+                // Disconnect stopped the listener under the pending accept.
+                break;
+            }
 
             if (connectedClient == null)
             {
@@ -54,6 +63,8 @@ internal class DiscordIntegration : PlatformIntegration
                 stream = client.GetStream();
                 _ = HandleClientAsync(client);
             }
+            else
+                client.Close();
         }
     }
 
@@ -144,6 +155,8 @@ internal class DiscordIntegration : PlatformIntegration
                 }
             }
         }
+        // The engine is gone, so the next one that connects is taken.
+        connectedClient = null;
     }
 
 
