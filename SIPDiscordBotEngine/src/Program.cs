@@ -237,8 +237,8 @@ namespace SIPDiscordBotEngine
 
                         for (int i = 0; i < pairsCount; i++)
                         {
-                            int argsF = 2 + (i * 2);
-                            voteOptions[i] = new SerializedVoteOption(args[argsF], args[argsF + 1]);
+                            int nameIndex = 2 + (i * 2);
+                            voteOptions[i] = new SerializedVoteOption(args[nameIndex], args[nameIndex + 1]);
                         }
 
                         await CreateVotingMessage(voteOptions, baldiUsername, timestamp);

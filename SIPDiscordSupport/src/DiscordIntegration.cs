@@ -111,16 +111,16 @@ internal class DiscordIntegration : PlatformIntegration
 
     private string SerializeVoteOptions(ChatVote chatVote)
     {
-        string sValue = "";
+        string serializedOptions = "";
 
         for (int i = 0; i < chatVote?.optionsCount; i++)
         {
             VoteOption option = ChatVotingManager.GetVoteOption(chatVote.options[i]);
 
-            sValue += $"{(chatVote.IsObscure ? "?" : option.NameKey.Replace("\n", " "))}, {option.Kindness}{(i == chatVote?.optionsCount - 1 ? "" : ", ")}";
+            serializedOptions += $"{(chatVote.IsObscure ? "?" : option.NameKey.Replace("\n", " "))}, {option.Kindness}{(i == chatVote?.optionsCount - 1 ? "" : ", ")}";
         }
 
-        return sValue;
+        return serializedOptions;
     }
 
     private async Task HandleClientAsync(TcpClient client)
