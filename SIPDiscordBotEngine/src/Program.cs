@@ -36,7 +36,7 @@ namespace SIPDiscordBotEngine
         private static Task processing = Task.CompletedTask;
 
         public static string BotEngineName { get { return "SIPDiscordBotEngine"; } }
-        public static string AppInformation { get { return $"Streamer Integration Plus (Discord Bot Engine) v1.1 | Made by Telvevik"; } }
+        public static string AppInformation { get { return "Streamer Integration Plus (Discord Bot Engine) v1.1 | Made by Telvevik"; } }
 
         public static Dictionary<string, string> voteDropdownsCache = [];
         public static Dictionary<ulong, string> userChoicesCache = [];
@@ -142,7 +142,7 @@ namespace SIPDiscordBotEngine
 
             // Handshake: the game replies with a CRR command carrying the bot settings.
             SendMessageAsync("CR()");
-            WriteLineBetter($"{AppInformation}", ConsoleColor.DarkCyan);
+            WriteLineBetter(AppInformation, ConsoleColor.DarkCyan);
 
             while (!ct.IsCancellationRequested)
             {
@@ -324,19 +324,19 @@ namespace SIPDiscordBotEngine
 
             discordClient.Ready += async (_, _) =>
             {
-                WriteLineBetter($"Bot has been launched successfully!", ConsoleColor.Green);
+                WriteLineBetter("Bot has been launched successfully!", ConsoleColor.Green);
                 await Task.Yield();
             };
 
             discordClient.ClientErrored += async (_, args) =>
             {
-                WriteLineBetter($"{args.Exception}", ConsoleColor.Red);
+                WriteLineBetter(args.Exception, ConsoleColor.Red);
                 await Task.Yield();
             };
 
             discordClient.SocketClosed += async (_, args) =>
             {
-                WriteLineBetter($"{args.CloseCode}", ConsoleColor.Red);
+                WriteLineBetter(args.CloseCode, ConsoleColor.Red);
                 await Task.Yield();
             };
 
