@@ -4,7 +4,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// Jobs E1 to E7, each through the built engine as it runs.
+/// The engine's jobs, each through the built engine as it runs.
 /// </summary>
 [Collection("Port 5000")]
 public class EngineTests

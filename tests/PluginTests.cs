@@ -11,7 +11,7 @@ using Xunit;
 namespace Tests;
 
 /// <summary>
-/// Jobs P1 to P6, each through RegisterPlatform&lt;DiscordIntegration&gt;() with a TcpClient
+/// The plug-in's jobs, each through RegisterPlatform&lt;DiscordIntegration&gt;() with a TcpClient
 /// playing the engine.
 /// </summary>
 [Collection("Port 5000")]
